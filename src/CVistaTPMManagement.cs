@@ -174,10 +174,10 @@ namespace selritia
 							string uiStateString;
 
 							iColonPosition = strArg.IndexOf(':');
-							// Only the one character after the colon is read. "/setstate:3" and
-							// "/setstate:37" both give 3. A missing character or a non-digit
-							// throws, and the catch below leaves the line rejected.
-							uiStateString = strArg.Substring(iColonPosition + 1, 1);
+							// The whole text after the colon is read, so "/setstate:37" is out of
+							// range. An empty or non-numeric value throws, and the catch below
+							// leaves the line rejected.
+							uiStateString = strArg.Substring(iColonPosition + 1);
 
 							uiTPMStateToSet = System.UInt32.Parse(uiStateString);
 
@@ -560,9 +560,9 @@ namespace selritia
 
 				case (TPM_ACTIVATED):
 					// For a request of 2 (activated only): this is only accepted when the TPM is
-					// already enabled. Otherwise bStatus stays false and "Invalid state transition
+					// disabled. Otherwise bStatus stays false and "Invalid state transition
 					// requested." is printed.
-					if (tpmInfo.isEnabled == true)
+					if (tpmInfo.isEnabled == false)
 					{
 						requestedOp = PhysicalPresenceOps.TPM_ACTIVATE;
 						bStatus = true;

@@ -84,5 +84,52 @@ namespace selritia.Tests
 			Assert.Equal(-1, Run(Tpm(true, false), "/bogus"));
 			Assert.StartsWith("Usage: selritia", sOutput);
 		}
+
+		//sRequest is the PhysicalPresenceRequest line's operation, or null for an invalid transition
+		[Theory]
+		[InlineData("/setstate:3", false, false, "6")]
+		[InlineData("/setstate:3", true, false, "3")]
+		[InlineData("/setstate:3", true, true, "0")]
+		[InlineData("/setstate:1", false, false, "1")]
+		[InlineData("/setstate:1", true, true, "4")]
+		[InlineData("/setstate:2", false, false, "3")]
+		[InlineData("/setstate:2", true, false, null)]
+		[InlineData("/setstate:0", true, true, "7")]
+		[InlineData("/setstate:0", true, false, "2")]
+		public void SetStateRequestsTheOperationTheCurrentStateNeeds(string sSwitch, bool bEnabled, bool bActivated, string sRequest)
+		{
+			int iReturn = Run(Tpm(bEnabled, bActivated), sSwitch);
+			string sTpm = File.ReadAllText(sTpmFile);
+
+			if (sRequest == null)
+			{
+				Assert.Equal(-1, iReturn);
+				Assert.DoesNotContain("PhysicalPresenceRequest", sTpm);
+			}
+			else
+			{
+				Assert.Equal(2, iReturn);
+				Assert.Contains("PhysicalPresenceRequest=" + sRequest + Environment.NewLine, sTpm);
+			}
+		}
+
+		[Theory]
+		[InlineData("/showinfo /getstate")]
+		[InlineData("/setstate:37")]
+		public void RejectedCommandLinesPrintTheUsage(string sCommandLine)
+		{
+			Assert.Equal(-1, Run(Tpm(true, false), sCommandLine.Split(' ')));
+			Assert.StartsWith("Usage: selritia", sOutput);
+		}
+
+		[Fact]
+		public void MissingTpmOrStatusFails()
+		{
+			Assert.Equal(-1, Run(null, "/showinfo"));
+			Assert.Equal("No supported TPM found." + Environment.NewLine, sOutput);
+
+			Assert.Equal(-1, Run(Tpm(true, false).Replace("IsEnabled=True\n", ""), "/showinfo"));
+			Assert.Equal("Error retrieving TPM status." + Environment.NewLine, sOutput);
+		}
 	}
 }
