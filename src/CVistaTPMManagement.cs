@@ -290,8 +290,14 @@ namespace selritia
 				// check bFound as well as the return value.
 				bStatus = true;
 			}
-			catch (Exception)
+			catch (Exception oException)
 			{
+				// The connection or query failed, for example when access to the TPM namespace is
+				// denied; the cause is printed before the caller reports that no TPM was found.
+				if (false == bSilent)
+				{
+					Console.WriteLine("Error occurred while searching for the TPM: " + oException.Message);
+				}
 			}
 
 			return bStatus;
